@@ -69,7 +69,7 @@ public class PatchTests : IDisposable
         Ui.Do(() => Ui.Get<Button>(p, "pick").PerformClick());
         Assert.Equal(Path.GetFileName(orig), Ui.Text(p, "status"));
         Assert.True(Ui.On(p, "go"));
-        Ui.Post(() => Ui.Get<Button>(p, "go").PerformClick());
+        Ui.Do(() => Ui.Get<Button>(p, "go").PerformClick());
         Assert.True(done.WaitOne(60000));
         // The box loses its handle once its ShowDialog has returned, so the handler is done.
         Assert.True(SpinWait.SpinUntil(() => Ui.Do(() => !box.IsHandleCreated), 5000));

@@ -32,7 +32,6 @@ static class Ui
 
     public static T Do<T>(Func<T> f) { return (T)c.Invoke(f); }
     public static void Do(Action a) { c.Invoke(a); }
-    public static void Post(Action a) { c.BeginInvoke(a); }
 
     // Patcher as Main makes it: the class is internal and its constructor private.
     public static Form NewPatcher()
